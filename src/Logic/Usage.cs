@@ -18,6 +18,27 @@ namespace Syrero.Setup.Logic
             return "Fișierul de instalare dinăuntru NU este intact: " + why + ". Nu s-a instalat nimic.";
         }
 
+        /// <summary>The command line's problems, each naming its option.</summary>
+        public static string Unknown(string option)
+        {
+            return "Opțiunea „" + option + "” nu este cunoscută.";
+        }
+
+        public static string MissingValue(string option)
+        {
+            return "Opțiunea " + option + " are nevoie de o valoare.";
+        }
+
+        public static string BadNumber(string option, string value)
+        {
+            return "Opțiunea " + option + " așteaptă un număr potrivit, nu „" + value + "”.";
+        }
+
+        public static string RenderNeedsOut()
+        {
+            return "Opțiunea --render are nevoie și de --out.";
+        }
+
         public static string Text()
         {
             // The exit codes listed here are the contract for scripts; changing a number here
