@@ -276,12 +276,14 @@ namespace Syrero.Setup
 						AppRunning = result.Facts.AppRunning,
 						FreeOnTarget = result.Facts.FreeOnTarget,
 						FreeOnTemp = result.Facts.FreeOnTemp,
+						FolderBytes = Machine.FolderBytes(folder),
 						UserName = Environment.UserName,
 						UserProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
 						LocalAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 						AppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
 						Temp = Path.GetTempPath()
 					};
+					facts.Progress = info.InstalledBytes > 0 ? (double)facts.FolderBytes / info.InstalledBytes : -1;
 					facts.Journal.AddRange(engine.Journal.Lines());
 
 					File.WriteAllText(options.LogFile, Report.Build(facts), new UTF8Encoding(true));

@@ -396,6 +396,7 @@ namespace Syrero.Setup.Ui
 				InstalledVersion = existing != null ? existing.Version : "",
 				Folder = folder,
 				Kind = failure,
+				FolderBytes = Machine.FolderBytes(folder),
 				UserName = Environment.UserName,
 				UserProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
 				LocalAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -423,6 +424,7 @@ namespace Syrero.Setup.Ui
 				facts.FreeOnTemp = last.Facts.FreeOnTemp;
 			}
 
+			facts.Progress = p.InstalledBytes > 0 ? (double)facts.FolderBytes / p.InstalledBytes : -1;
 			facts.Journal.AddRange(journal.Lines());
 			if (engine != null)
 			{
