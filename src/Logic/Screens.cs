@@ -50,7 +50,7 @@ namespace Syrero.Setup.Logic
     {
         public static Screen Welcome(string folder)
         {
-            return new Screen { State = SetupState.Welcome, Title = Strings.WelcomeTitle, Lead = Strings.Descriptor, LeadIsBrand = true, Note = Strings.WelcomeNote, FolderPath = folder, FolderLink = Strings.ChangeFolder, Primary = Strings.Install, PrimaryAct = Act.Install, Legal = true };
+            return new Screen { State = SetupState.Welcome, Title = Strings.WelcomeTitle, Lead = Strings.Descriptor, LeadIsBrand = true, Note = Strings.WelcomeNote, FolderLabel = Strings.InstallInto, FolderPath = folder, FolderLink = Strings.ChangeFolder, Primary = Strings.Install, PrimaryAct = Act.Install, Legal = true };
         }
 
         /// <summary>
