@@ -310,7 +310,8 @@ namespace Syrero.Setup
 			}
 			catch (FormatException)
 			{
-				// An unreadable record falls back to a placeholder so the window can still open.
+				// An unreadable record falls back to a placeholder so the window can still open, on
+				// the damaged-installer error.
 				info = PayloadInfo.Placeholder();
 			}
 

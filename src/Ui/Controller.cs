@@ -79,10 +79,11 @@ namespace Syrero.Setup.Ui
 				return;
 			}
 
-			if (PayloadStore.IsPlaceholder)
+			// A record that could not be read reaches here as the placeholder, whose size is 0.
+			if (PayloadStore.IsPlaceholder || p.Bytes <= 0)
 			{
 				failure = FailureKind.Damaged;
-				journal.Add("this build carries no installer");
+				journal.Add(PayloadStore.IsPlaceholder ? "this build carries no installer" : "the record inside is not valid");
 				Show(SetupState.Error);
 				return;
 			}
