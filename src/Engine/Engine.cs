@@ -141,10 +141,10 @@ namespace Syrero.Setup.Engine
                     File.WriteAllText(probe, "x");
                     File.Delete(probe);
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    Say("the folder cannot be written to: " + ex1.GetType().Name + ": " + ex1.Message);
-                    result.Error = ex1.GetType().Name + ": " + ex1.Message;
+                    Say("the folder cannot be written to: " + ex.GetType().Name + ": " + ex.Message);
+                    result.Error = ex.GetType().Name + ": " + ex.Message;
                     return Done(result, FailureKind.FolderNotWritable, clock);
                 }
 
@@ -162,11 +162,11 @@ namespace Syrero.Setup.Engine
                 {
                     proc = Process.Start(psi);
                 }
-                catch (Win32Exception ex2)
+                catch (Win32Exception ex)
                 {
                     // Zero is mapped to 1 so that any launch failure reads as nonzero to Classify.
-                    f.LaunchError = ex2.NativeErrorCode == 0 ? 1 : ex2.NativeErrorCode;
-                    Say("the installer would not start: Windows error " + ex2.NativeErrorCode + " " + ex2.Message);
+                    f.LaunchError = ex.NativeErrorCode == 0 ? 1 : ex.NativeErrorCode;
+                    Say("the installer would not start: Windows error " + ex.NativeErrorCode + " " + ex.Message);
                     return Done(result, Failure.Classify(f), clock);
                 }
                 using (proc)
@@ -181,22 +181,22 @@ namespace Syrero.Setup.Engine
                     while (!proc.WaitForExit(200))
                     {
                         folderBytes = Machine.FolderBytes(plan.Folder);
-                        double p0 = tracker.Update(folderBytes, true);
+                        double progress = tracker.Update(folderBytes, true);
                         if (tracker.Started(folderBytes))
                         {
                             started = true;
                         }
                         Tell(new InstallStatus
                         {
-                            Phase = p0 >= 0.985 ? Phase.Finishing : (started ? Phase.Installing : Phase.Starting),
-                            Progress = p0,
+                            Phase = progress >= 0.985 ? Phase.Finishing : (started ? Phase.Installing : Phase.Starting),
+                            Progress = progress,
                             Done = tracker.Done(folderBytes),
                             Total = tracker.Total
                         });
                         if (clock.ElapsedMilliseconds - lastSaid >= 3000)
                         {
                             lastSaid = clock.ElapsedMilliseconds;
-                            Say("folder " + folderBytes + " bytes" + (p0 >= 0 ? " (" + Math.Round(p0 * 100) + "%)" : ""));
+                            Say("folder " + folderBytes + " bytes" + (progress >= 0 ? " (" + Math.Round(progress * 100) + "%)" : ""));
                         }
                     }
                     f.InstallerExit = proc.ExitCode;

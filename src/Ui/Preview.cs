@@ -208,7 +208,7 @@ namespace Syrero.Setup.Ui
             // "all" renders every name; any other value is taken as one screen's name.
             var names = o.RenderWhat == "all" ? Names : new[] { o.RenderWhat };
             // Building every screen first makes a wrong name fail before any file is written.
-            foreach (var n in names) Build(n); // fail before writing if a name is wrong
+            foreach (var n in names) Build(n);
             var small = new List<BitmapSource>();
             for (int i = 0; i < names.Length; i++)
             {
@@ -346,9 +346,9 @@ namespace Syrero.Setup.Ui
                     // A fixed phase keeps the loop in the same pose on every run, so results do
                     // not depend on time.
                     Draw(Build(name), scale, 0.35, out w, out host);
-                    var bad2 = Fit(w, host);
-                    ok(bad2.Count == 0, "the words fit on " + name + " at " + Math.Round(scale * 100) + "%" +
-                                        (bad2.Count > 0 ? ": " + string.Join("; ", bad2) : ""));
+                    var problems = Fit(w, host);
+                    ok(problems.Count == 0, "the words fit on " + name + " at " + Math.Round(scale * 100) + "%" +
+                                        (problems.Count > 0 ? ": " + string.Join("; ", problems) : ""));
                 }
 
             // UTF-8 with no byte-order mark, CRLF line ends, and a last line that reads ALL OK or
@@ -364,11 +364,11 @@ namespace Syrero.Setup.Ui
         {
             var problems = new List<string>();
 
-                // Hidden or zero-width elements give an empty box and are skipped by the checks
-                // below.
-                Func<FrameworkElement, Rect> box = e => e.Visibility == Visibility.Visible && e.ActualWidth > 0
-                    ? e.TransformToAncestor(host).TransformBounds(new Rect(0, 0, e.ActualWidth, e.ActualHeight))
-                    : Rect.Empty;
+            // Hidden or zero-width elements give an empty box and are skipped by the checks
+            // below.
+            Func<FrameworkElement, Rect> box = e => e.Visibility == Visibility.Visible && e.ActualWidth > 0
+                ? e.TransformToAncestor(host).TransformBounds(new Rect(0, 0, e.ActualWidth, e.ActualHeight))
+                : Rect.Empty;
             // Stays at MaxValue when no button or legal text is visible; the overlap test is then
             // skipped.
             double top = double.MaxValue;
