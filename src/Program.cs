@@ -19,7 +19,7 @@ namespace Syrero.Setup
 	/// </summary>
 	internal static class Program
 	{
-		private const string Title = "Instalare Syrero Cowork";
+		private const string Title = Strings.WindowTitle;
 		private const int AttachParentProcess = -1;
 		private const int StdOutputHandle = -11;
 		private const int FileTypeDisk = 1;

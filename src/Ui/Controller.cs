@@ -306,7 +306,7 @@ namespace Syrero.Setup.Ui
 
 		private void Browse()
 		{
-			var picked = FolderPicker.Pick(new WindowInteropHelper(win).Handle, "Alege folderul", folder);
+			var picked = FolderPicker.Pick(new WindowInteropHelper(win).Handle, Strings.FolderTitle, folder);
 			if (string.IsNullOrEmpty(picked))
 			{
 				return;
@@ -445,8 +445,8 @@ namespace Syrero.Setup.Ui
 				{
 					var dialog = new SaveFileDialog
 					{
-						Title = "Salvează raportul pentru suport",
-						FileName = "raport-instalare-syrero-cowork.txt",
+						Title = Strings.SaveReportTitle,
+						FileName = Strings.ReportFileName,
 						Filter = "Text (*.txt)|*.txt",
 						DefaultExt = ".txt",
 						AddExtension = true,

@@ -114,7 +114,7 @@ namespace Syrero.Setup.Ui
                 case "error-saved":
                     // Only this case has a saved report, so only here does the file name reach the
                     // screen.
-                    return Screens.Error(FailureKind.Other, false, 0, ReportState.Saved, "raport-instalare-syrero-cowork.txt");
+                    return Screens.Error(FailureKind.Other, false, 0, ReportState.Saved, Strings.ReportFileName);
                 case "already-older":
                     return Screens.Already(p, "0.1.0", false);
                 case "already-same":
@@ -492,7 +492,7 @@ namespace Syrero.Setup.Ui
             // Screen readers read the row's caption and its meta text as one name.
             System.Windows.Automation.AutomationProperties.SetName(this, text + (string.IsNullOrEmpty(metaText) ? "" : ", " + metaText));
             System.Windows.Automation.AutomationProperties.SetHelpText(name,
-                state == StepState.Done ? "gata" : state == StepState.Running ? "în lucru" : state == StepState.Failed ? "nu a reușit" : "urmează");
+                state == StepState.Done ? Strings.StepDone : state == StepState.Running ? Strings.StepRunning : state == StepState.Failed ? Strings.StepFailed : Strings.StepWaiting);
         }
     }
 }
