@@ -78,9 +78,9 @@ namespace Syrero.Setup.Brand
             double width = LoopMath.WidthFor(side);
 
             double[] pts =
-                !double.IsNaN(Phase) ? LoopMath.FrameAtProgress(Phase, 0.5, width) :
+                !double.IsNaN(Phase) ? LoopMath.FrameAtProgress(Phase, LoopMath.Share, width) :
                 Motion.Reduced        ? LoopMath.Still(width) :
-                                         LoopMath.Frame(LoopMath.HeadAt(clock.Elapsed.TotalSeconds), 0.5, width);
+                                         LoopMath.Frame(LoopMath.HeadAt(clock.Elapsed.TotalSeconds), LoopMath.Share, width);
 
             var g = new StreamGeometry();
             using (StreamGeometryContext gc = g.Open())
@@ -100,7 +100,7 @@ namespace Syrero.Setup.Brand
                 (ActualWidth - side) / 2, (ActualHeight - side) / 2));
             dc.DrawGeometry(Fill, null, g);
             // The center dot sits at the middle of that 48-unit square and scales with it.
-            dc.DrawEllipse(Fill, null, new Point(24, 24), 2.5, 2.5);
+            dc.DrawEllipse(Fill, null, new Point(LoopMath.CentreX, LoopMath.CentreY), LoopMath.DotRadius, LoopMath.DotRadius);
             dc.Pop();
         }
     }
