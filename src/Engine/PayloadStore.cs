@@ -55,8 +55,7 @@ namespace Syrero.Setup.Engine
         {
             try
             {
-                Version v = Me.GetName().Version;
-                return v.ToString(3);
+                return Me.GetName().Version.ToString(3);
             }
             catch (Exception)
             {
